@@ -329,7 +329,7 @@ namespace Aras.CE
 		    }
 
             Item formattedSettings = callContext.newItem("Settings");
-            formattedSettings.setProperty("hide_red_manufacturer_parts", settingsItem.getProperty("hide_red_mfr_parts", "0"));
+            formattedSettings.setProperty("hide_red_manufacturer_parts", settingsItem.getProperty("hide_red_mfr_part", "0"));
             formattedSettings.setProperty("hide_red_manufacturers", settingsItem.getProperty("hide_red_manufacturers", "0"));
             formattedSettings.setProperty("one_to_one_linkage_to_mfr_part", settingsItem.getProperty("one_to_one_linkage_to_mfr_part", "0"));
 
@@ -1202,7 +1202,7 @@ namespace Aras.CE
 				return inn.newError("Unable to get settings: " + settingsItem.getErrorString());
 		    }
 		    hideRedMfrName = settingsItem.getProperty("hide_red_manufacturers", "0") == "0";
-		    hideRedMfrPart = settingsItem.getProperty("hide_red_mfr_part", "0") == "0";
+		    hideRedMfrPart = settingsItem.getProperty("hide_red_manufacturer_parts", "0") == "0";
 
             partTypeQuery = "";
 		    if (localPartsOnly == "1")
@@ -2734,7 +2734,7 @@ namespace Aras.CE
 			}
 
             if (!string.IsNullOrEmpty(numOfItems)) {
-				item.setProperty("number_of_Syncable_items", numOfItems);
+				item.setProperty("number_of_syncable_items", numOfItems);
 			}
 
             if (!string.IsNullOrEmpty(numOfTotalItems)) {

@@ -1,0 +1,1 @@
+// Placeholder: script of the Main page for subscription level 1.

@@ -1,0 +1,1 @@
+// Placeholder: script of the PartDetail page for subscription level 2.

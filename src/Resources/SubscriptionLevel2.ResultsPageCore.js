@@ -1,0 +1,1 @@
+// Placeholder: script of the Results page for subscription level 2.
