@@ -204,8 +204,7 @@ namespace Cloud
             }
             if (Same((string)criteria.Element("red_mfr_name_included"), "False"))
             {
-                matches = matches.Where(p => Manufacturer((string)p.Attribute("manufacturerId")) == null
-                    || (string)Manufacturer((string)p.Attribute("manufacturerId")).Attribute("mfr_status") != "R");
+                matches = matches.Where(p => (string)Manufacturer((string)p.Attribute("manufacturerId"))?.Attribute("mfr_status") != "R");
             }
             if (Same((string)criteria.Element("red_mfr_part_included"), "False"))
             {

@@ -21,6 +21,13 @@ namespace Aras.IOM
 
         public string DatabaseName = "Sample";
 
+        // The sessions' HTTP contexts need the process to be a web application's, as under a web host.
+        static Server()
+        {
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+        }
+
         public Server(Type methodClass)
         {
             this.methodClass = methodClass;
@@ -48,8 +55,6 @@ namespace Aras.IOM
 
         private static HttpContext NewHttpContext()
         {
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             HttpContext context = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
             SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(Guid.NewGuid().ToString("N"),
                 new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
