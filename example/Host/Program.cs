@@ -18,14 +18,17 @@ namespace Host
             return server.Login("sample");
         }
 
-        // Applies each AML request file named (- reads one from stdin) in one session and prints each result.
+        // Applies each AML request file named (- reads stdin, one request a line, each answered before the next is read) in one session and prints each result.
         public static void Main(string[] args)
         {
             Innovator inn = Start();
             foreach (string path in args)
             {
-                string aml = path == "-" ? Console.In.ReadToEnd() : File.ReadAllText(path);
-                Console.WriteLine(inn.applyAML(aml));
+                if (path != "-")
+                    Console.WriteLine(inn.applyAML(File.ReadAllText(path)));
+                else
+                    for (string line; (line = Console.In.ReadLine()) != null; )
+                        Console.WriteLine(inn.applyAML(line));
             }
         }
     }
