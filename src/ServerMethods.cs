@@ -797,10 +797,10 @@ namespace Aras.CE
 			    var facetKey = facet.getAttribute("name");
 				var facetValue = facet.getProperty("value");
 
-				searchParameters += "&amp;fq=" + facetKey + ":" + facetValue;
+				searchParameters += "&amp;fq=" + System.Web.HttpUtility.UrlEncode(facetKey) + ":" + System.Web.HttpUtility.UrlEncode(facetValue);
 			}
 
-            searchParameters += string.Format("&amp;rows=0&amp;facet=on&amp;facet.limit=-1&amp;facet.field={0}", facetName);
+            searchParameters += string.Format("&amp;rows=0&amp;facet=on&amp;facet.limit=-1&amp;facet.field={0}", System.Web.HttpUtility.UrlEncode(facetName));
 
 		    string qcUrl = string.Format("{0}/ce/levelOne/query", solrUrl);
 		    string qcRequest = @"
@@ -1071,7 +1071,7 @@ namespace Aras.CE
 		                case "get":
 		                    url = string.Format("{0}/ce/update/mfrpart", solrUrl);
 		                    request = @"
-								<Update operation='Add'>
+								<Update operation='Query'>
 									<SessionId>{0}</SessionId>
 									<Criteria>
 										<Criterion>
@@ -1165,7 +1165,7 @@ namespace Aras.CE
             searchParameters += searchText;
 			/* Enable "All Facet Values" in the "Additional Parameters" section of "Query Settings" */
             searchParameters += @"&amp;f.partType.facet.limit=-1&amp;f.partCategory.facet.limit=-1&amp;facet.limit=10" +
-            @"&amp;rows=" + queryLimit + @"&amp;indent=false";
+            @"&amp;rows=" + System.Web.HttpUtility.UrlEncode(queryLimit) + @"&amp;indent=false";
 		    if (Convert.ToInt32(offsetStart) > 0)
 		    {
 		        searchParameters += @"&amp;start=" + offsetStart;
@@ -1190,7 +1190,7 @@ namespace Aras.CE
 		        var facetKey = facet.getAttribute("name");
 		        var facetValue = facet.getProperty("value");
 
-		        searchParameters += "&amp;fq=" + facetKey + ":" + facetValue;
+		        searchParameters += "&amp;fq=" + System.Web.HttpUtility.UrlEncode(facetKey) + ":" + System.Web.HttpUtility.UrlEncode(facetValue);
 		    }
 
             //Get Settings
@@ -1324,26 +1324,26 @@ namespace Aras.CE
             //Make AUTH request.
             HttpWebRequest webReq = WebRequest.Create(serviceUrl) as HttpWebRequest;
             
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(payload);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(payload);
 
             webReq.Method = httpMethod;
             webReq.ContentType = "application/xml";
             webReq.ContentLength = bytes.Length;
 
-            using (Stream os = webReq.GetRequestStream())
-            {
-                os.Write(bytes, 0, bytes.Length);
-            }
-
             try
             {
-                HttpWebResponse webRes = webReq.GetResponse() as HttpWebResponse;
+                using (Stream os = webReq.GetRequestStream())
+                {
+                    os.Write(bytes, 0, bytes.Length);
+                }
 
                 //Create a response string to get the response from the request.
-                StreamReader sr = new StreamReader(webRes.GetResponseStream());
-                //Return the result back to the caller.
-
-                cloudRes = inn.newResult(sr.ReadToEnd());
+                using (HttpWebResponse webRes = webReq.GetResponse() as HttpWebResponse)
+                using (StreamReader sr = new StreamReader(webRes.GetResponseStream()))
+                {
+                    //Return the result back to the caller.
+                    cloudRes = inn.newResult(sr.ReadToEnd());
+                }
             }
             catch (WebException e)
             {
@@ -1354,13 +1354,20 @@ namespace Aras.CE
                 {
                     StreamReader sr = new StreamReader(e.Response.GetResponseStream());
                     string responseText = sr.ReadToEnd();
+                    sr.Close();
                     if (!string.IsNullOrEmpty(responseText))
                     {
                         XmlDocument xDoc = new XmlDocument();
                         xDoc.XmlResolver = null;
-                        xDoc.LoadXml(responseText);
-                        errorCode = xDoc.SelectSingleNode("Exception/code").InnerText;
-						errorMessage = xDoc.SelectSingleNode("Exception/message").InnerText;
+                        try
+                        {
+                            xDoc.LoadXml(responseText);
+                        }
+                        catch (XmlException)
+                        {
+                        }
+                        errorCode = xDoc.SelectSingleNode("Exception/code")?.InnerText ?? errorCode;
+						errorMessage = xDoc.SelectSingleNode("Exception/message")?.InnerText ?? errorMessage;
                     }
 
                 }
@@ -1395,9 +1402,12 @@ namespace Aras.CE
 					//Session is Expired
 					//Get new session ID
 					Item pref = GetPreferenceItem(callContext);
-					string currentSessionId = pref.getProperty("session_id", "");
+					string currentSessionId = pref == null ? "" : pref.getProperty("session_id", "");
 					string newSessionId = inn.applyMethod("CE_GetSessionId", "<check_existing_session>0</check_existing_session>").getResult();
-					payload = payload.Replace(currentSessionId, newSessionId);
+					if (!string.IsNullOrEmpty(currentSessionId))
+					{
+						payload = payload.Replace(currentSessionId, newSessionId);
+					}
 
 					//Re-call cloud with new session ID.
                     cloudRequest = MakeRequestToCloud(callContext, serviceUrl, payload, httpMethod);

@@ -115,8 +115,8 @@ namespace ServerMethods.Tests
         [Fact]
         public void FeedbackReachesTheCloud()
         {
-            Assert.False(sample.Call("CE_SendFeedback", "<description>Datasheet link &amp; pinout are wrong</description>").isError());
-            Assert.Equal(new[] { "Datasheet link & pinout are wrong" }, sample.Cloud.Feedback);
+            Assert.False(sample.Call("CE_SendFeedback", "<description>Würth datasheet link &amp; pinout are wrong</description>").isError());
+            Assert.Equal(new[] { "Würth datasheet link & pinout are wrong" }, sample.Cloud.Feedback);
         }
     }
 }
