@@ -257,7 +257,6 @@ namespace Aras.CE
 
 		public static Item CE_GetSettingsByCloudType(Item callContext)
 	    {
-			Innovator inn = callContext.getInnovator();
 			string cloudType = callContext.getProperty("cloud_itemtype", "*");
 			string localItemType = callContext.getProperty("local_itemtype", "");
 
@@ -483,8 +482,6 @@ namespace Aras.CE
                     case "Internal Part Request":
                         {
 
-                            Item cloudType1 = settingsItem.getItemsByXPath("Relationships/Item[@type='CE_Settings_ItemType']/local_itemtype/Item");
-
                             Item prmIpr_ExistingPart = settingsItem.getItemsByXPath("Relationships/Item[@type='CE_Settings_ItemType']/Relationships/Item[@type='CE_Settings_ItemType_PropMap' and cloud_property='Existing Part']/local_property/Item");
                             Item relIpr_Relationship = settingsItem.getItemsByXPath("Relationships/Item[@type='CE_Settings_ItemType']/Relationships/Item[@type='CE_Settings_ItemType_RelMap' and cloud_relationship='IPR Relationship']/local_relationship/Item");
 
@@ -652,7 +649,7 @@ namespace Aras.CE
             myMemStr.Flush();
             myMemStr.Position = 0;
             StreamReader sr = new StreamReader(myMemStr);
-            string output = sr.ReadToEnd().ToString();
+            string output = sr.ReadToEnd();
 
             Item outItem = callContext.newItem();
             outItem.loadAML(output);
@@ -739,7 +736,7 @@ namespace Aras.CE
             myMemStr.Flush();
             myMemStr.Position = 0;
             StreamReader sr = new StreamReader(myMemStr);
-            string output = sr.ReadToEnd().ToString();
+            string output = sr.ReadToEnd();
 
             Item outItem = callContext.newItem();
             outItem.loadAML(output);
@@ -861,7 +858,7 @@ namespace Aras.CE
             myMemStr.Flush();
             myMemStr.Position = 0;
             StreamReader sr = new StreamReader(myMemStr);
-            string output = sr.ReadToEnd().ToString();
+            string output = sr.ReadToEnd();
 
 			output = Regex.Replace(output, @"\r\n\s*", String.Empty);
             Item outItem = callContext.newItem();
@@ -976,7 +973,7 @@ namespace Aras.CE
             myMemStr.Flush();
             myMemStr.Position = 0;
             StreamReader sr = new StreamReader(myMemStr);
-            string output = sr.ReadToEnd().ToString();
+            string output = sr.ReadToEnd();
 
             Item outItem = callContext.newItem();
             outItem.loadAML(output);
@@ -1309,7 +1306,7 @@ namespace Aras.CE
             myMemStr.Flush();
             myMemStr.Position = 0;
             StreamReader sr = new StreamReader(myMemStr);
-            string output = sr.ReadToEnd().ToString();
+            string output = sr.ReadToEnd();
 			output = Regex.Replace(output, @"\r\n\s*", String.Empty);
 			Item outItem = callContext.newItem();
             outItem.loadAML(output);
@@ -1553,8 +1550,6 @@ namespace Aras.CE
 		{
 		    try
 		    {
-		        Innovator inn = callContext.getInnovator();
-
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1605,8 +1600,6 @@ namespace Aras.CE
         {
             try
             {
-                Innovator inn = callContext.getInnovator();
-
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer Part");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1656,7 +1649,6 @@ namespace Aras.CE
         public static Item CE_OnBeforeUpdateMfr(Item callContext) {
             try
             {
-				callContext.getInnovator();
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1687,7 +1679,6 @@ namespace Aras.CE
         public static Item CE_OnBeforeUpdateMfrPart(Item callContext) {
             try
             {
-				callContext.getInnovator();
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer Part");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1718,8 +1709,6 @@ namespace Aras.CE
 		public static Item CE_OnAfterUpdateMfr(Item callContext)
 		{
 		    try {
-		        Innovator inn = callContext.getInnovator();
-
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1784,8 +1773,6 @@ namespace Aras.CE
         {
             try
             {
-                Innovator inn = callContext.getInnovator();
-
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer Part");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1850,7 +1837,6 @@ namespace Aras.CE
 	    {
             try
             {
-				callContext.getInnovator();
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1882,7 +1868,6 @@ namespace Aras.CE
 		{
 			try
 			{
-				callContext.getInnovator();
                 Item settingsItem = callContext.newItem("ItemType", "CE_GetFormattedSettings");
                 settingsItem.setProperty("cloud_itemtype", "Manufacturer Part");
                 settingsItem.setProperty("local_itemtype", callContext.getType());
@@ -1914,7 +1899,6 @@ namespace Aras.CE
         {
             try
             {
-				callContext.getInnovator();
 				string objectId = callContext.getAttribute("object_id", "");
 				if (!string.IsNullOrEmpty(objectId))
 				{
@@ -1938,7 +1922,6 @@ namespace Aras.CE
 		{
 			try
 			{
-				callContext.getInnovator();
                 string objectId = callContext.getAttribute("object_id", "");
                 if (!string.IsNullOrEmpty(objectId))
                 {
@@ -2036,7 +2019,6 @@ namespace Aras.CE
 		{
 			Innovator inn = callContext.getInnovator();
 			string cloudType = callContext.getProperty("cloud_itemtype");
-            callContext.getProperty("local_type_priority");
 		    string id = callContext.getID();
 			string operation = callContext.getAction();
 
@@ -2061,7 +2043,6 @@ namespace Aras.CE
 					return inn.newError(anItem.getErrorString());
 				}
 			    var cloudPrevType = anItem.getProperty("cloud_itemtype");
-                anItem.getProperty("local_type_priority");
 
 				if ((cloudPrevType == "Manufacturer" && cloudPrevType != cloudType)
 					|| (cloudPrevType == "Manufacturer Part" && cloudPrevType != cloudType))
@@ -2174,12 +2155,6 @@ namespace Aras.CE
 			string prmMprObjectId = settingsPropMapMpr.getPropertyAttribute("ce_object_id", "name");
 			string prmMprCeSource = settingsPropMapMpr.getPropertyAttribute("ce_source", "name");
 			string prmMprMfrPartNum = settingsPropMapMpr.getPropertyAttribute("mfr_part_number", "name");
-			//This are irrelevant for updating existing MPs
-			settingsPropMapMpr.getPropertyAttribute("ce_mfr_part_number", "name");
-			settingsPropMapMpr.getPropertyAttribute("part_description", "name");
-			settingsPropMapMpr.getPropertyAttribute("manufacturer", "name");
-			settingsPropMapMpr.getPropertyAttribute("mfr_name", "name");
-			settingsPropMapMpr.getPropertyAttribute("ce_mfr_object_id", "name");
 
 
 			//Get mapped fields for MP
@@ -2191,14 +2166,6 @@ namespace Aras.CE
 			    return inn.newError(getFormattedSettingsMp.getErrorString());
 			}
 			string localMpTypeName = getFormattedSettingsMp.getPropertyAttribute("local_itemtype", "name");
-			Item settingsPropMapMp = getFormattedSettingsMp.getItemsByXPath("Relationships/Item[@type='Property Mapping']");
-			//This are irrelevant for creating new MPs
-			settingsPropMapMp.getPropertyAttribute("ce_object_id", "name");
-			settingsPropMapMp.getPropertyAttribute("ce_source", "name");
-			settingsPropMapMp.getPropertyAttribute("mfr_part_number", "name");
-			settingsPropMapMp.getPropertyAttribute("ce_mfr_part_number", "name");
-			settingsPropMapMp.getPropertyAttribute("part_description", "name");
-			settingsPropMapMp.getPropertyAttribute("mfr_item", "name");
 
 
             //Get mapped fields for IPR
@@ -2209,8 +2176,6 @@ namespace Aras.CE
 			{
 			    return inn.newError(getFormattedSettingsIpr.getErrorString());
 			}
-            //This are irrelevant for this method
-			getFormattedSettingsIpr.getPropertyAttribute("local_itemtype", "name");
 			Item settingsPropMapIpr = getFormattedSettingsIpr.getItemsByXPath("Relationships/Item[@type='Property Mapping']");
 			string prmIPRmExistingPrt = settingsPropMapIpr.getPropertyAttribute("existing_part", "name");
 			Item settingsRelMapIpr = getFormattedSettingsIpr.getItemsByXPath("Relationships/Item[@type='Relationship Mapping']");
@@ -2284,8 +2249,6 @@ namespace Aras.CE
             {
                 return inn.newError(getFormattedSettingsMpr.getErrorString());
             }
-            //This are not needed for this method
-            getFormattedSettingsMpr.getPropertyAttribute("local_itemtype", "name");
             Item settingsPropMapMpr = getFormattedSettingsMpr.getItemsByXPath("Relationships/Item[@type='Property Mapping']");
             string prmMprObjectId = settingsPropMapMpr.getPropertyAttribute("ce_object_id", "name");
 			string prmMprCeSource = settingsPropMapMpr.getPropertyAttribute("ce_source", "name");
@@ -2913,7 +2876,7 @@ namespace Aras.CE
                     }
                 }
 
-                payload = payload = string.Format(payload,
+                payload = string.Format(payload,
                     sessionId,
                     curBatch,
                     numOfBatch,
@@ -3022,7 +2985,7 @@ namespace Aras.CE
             myMemStr.Flush();
             myMemStr.Position = 0;
             StreamReader sr = new StreamReader(myMemStr);
-            string output = sr.ReadToEnd().ToString();
+            string output = sr.ReadToEnd();
             if (string.IsNullOrEmpty(output))
             {
                 return inn.newError("Sync with specified id is not found!");
@@ -3109,7 +3072,7 @@ namespace Aras.CE
             myMemStr.Flush();
             myMemStr.Position = 0;
             StreamReader sr = new StreamReader(myMemStr);
-            string output = sr.ReadToEnd().ToString();
+            string output = sr.ReadToEnd();
             if (string.IsNullOrEmpty(output))
             {
                 return inn.newError("Sync with specified id is not found!");
