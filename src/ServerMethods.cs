@@ -140,7 +140,7 @@ namespace Aras.CE
 			string expirationTs = "";
 
 			bool checkExistingSession = callContext.getProperty("check_existing_session", "1") == "1";
-			bool ok = true;
+			bool newSessionNeeded = true;
 
 			Item prefMainPref = GetPreferenceItem(callContext);
 
@@ -155,12 +155,12 @@ namespace Aras.CE
 					if (DateTime.UtcNow < expiration)
 					{
 						//OK (no need for new session id)
-						ok = false;
+						newSessionNeeded = false;
 					}
 				}
 			}
 
-			if (ok)
+			if (newSessionNeeded)
 			{
                 Item cloudRequest = GenerateNewSession(callContext);
                 if (cloudRequest.isError())
@@ -441,7 +441,7 @@ namespace Aras.CE
                             string prmMpr_objectIdName = prmMpr_objectId.getProperty("name");
                             string prmMpr_ceSourceName = prmMpr_ceSource.getProperty("name");
                             string prmMpr_mfrPropName = prmMpr_mfr.getProperty("name");
-                            string prmMfr_mfrNameName = prmMpr_mfrName.getProperty("name");
+                            string prmMpr_mfrNameName = prmMpr_mfrName.getProperty("name");
                             string prmMpr_mfrPartNumName = prmMpr_mfrPartNum.getProperty("name");
                             string prmMpr_ceMfrPartNumName = prmMpr_ceMfrPartNum.getProperty("name");
                             string prmMpr_partNameName = prmMpr_partName.getProperty("name");
@@ -459,7 +459,7 @@ namespace Aras.CE
                             formattedPropMap.setPropertyAttribute("manufacturer", "name", prmMpr_mfrPropName);
 
                             formattedPropMap.setPropertyItem("mfr_name", prmMpr_mfrName);
-                            formattedPropMap.setPropertyAttribute("mfr_name", "name", prmMfr_mfrNameName);
+                            formattedPropMap.setPropertyAttribute("mfr_name", "name", prmMpr_mfrNameName);
 
                             formattedPropMap.setPropertyItem("mfr_part_number", prmMpr_mfrPartNum);
                             formattedPropMap.setPropertyAttribute("mfr_part_number", "name", prmMpr_mfrPartNumName);
@@ -1139,9 +1139,9 @@ namespace Aras.CE
 		    string solrUrl = solrUrlItem.getResult();
 		    
             string searchParameters = "";
-		    string partTypeQuery;
-		    bool hideRedMfrName;
-		    bool hideRedMfrPart;
+		    string mfrPartStatus;
+		    bool includeRedMfrName;
+		    bool includeRedMfrPart;
 
 		    string searchText = callContext.getProperty("search_text", "");
 		    if (string.IsNullOrEmpty(searchText))
@@ -1198,13 +1198,13 @@ namespace Aras.CE
 		    {
 				return inn.newError("Unable to get settings: " + settingsItem.getErrorString());
 		    }
-		    hideRedMfrName = settingsItem.getProperty("hide_red_manufacturers", "0") == "0";
-		    hideRedMfrPart = settingsItem.getProperty("hide_red_manufacturer_parts", "0") == "0";
+		    includeRedMfrName = settingsItem.getProperty("hide_red_manufacturers", "0") == "0";
+		    includeRedMfrPart = settingsItem.getProperty("hide_red_manufacturer_parts", "0") == "0";
 
-            partTypeQuery = "";
+            mfrPartStatus = "";
 		    if (localPartsOnly == "1")
 		    {
-		        partTypeQuery = "GYR";
+		        mfrPartStatus = "GYR";
 		    }
 
 		    string qcUrl = string.Format("{0}/ce/level/query", solrUrl);
@@ -1218,7 +1218,7 @@ namespace Aras.CE
 						<red_mfr_part_included>{3}</red_mfr_part_included>
 						<mfr_part_status>{4}</mfr_part_status>
 					</Criteria>
-				</Query>", sessionId, searchParameters, hideRedMfrName, hideRedMfrPart, partTypeQuery);
+				</Query>", sessionId, searchParameters, includeRedMfrName, includeRedMfrPart, mfrPartStatus);
 
             //CE_MakeRequestToCloud Body
             Item cloudRequest = callContext.newItem("ItemType", "CE_MakeRequestToCloud");
@@ -1511,17 +1511,17 @@ namespace Aras.CE
             {
 				string state = getLifecycleStateMap.getPropertyAttribute("start_state", "keyed_name");
 
-				Item getSate = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
-				getSate.setProperty("cloud_itemtype", cloudItemType);
-				getSate.setProperty("local_itemtype", localItemType);
-				getSate.setProperty("life_cycle_state", state);
-				getSate = getSate.apply();
-				if (getSate.isError())
+				Item getState = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
+				getState.setProperty("cloud_itemtype", cloudItemType);
+				getState.setProperty("local_itemtype", localItemType);
+				getState.setProperty("life_cycle_state", state);
+				getState = getState.apply();
+				if (getState.isError())
 				{
-					return inn.newError(getSate.getErrorString());
+					return inn.newError(getState.getErrorString());
 				}
 
-				string cloudState = getSate.getResult();
+				string cloudState = getState.getResult();
 				Item queryCloudItem = callContext.newItem("ItemType", "CE_QueryCloudItem");
 				queryCloudItem.setProperty("operation", "add");
 				queryCloudItem.setProperty("cloud_itemtype", cloudItemType);
@@ -1569,7 +1569,7 @@ namespace Aras.CE
                 {
                     //When CE Object ID is empty, don't do anything.
 
-                    //Make sure there is no other item with same Obejct ID already exist
+                    //Make sure there is no other item with same Object ID already exist
                     Item checkLocalItem = callContext.newItem("ItemType", "CE_CheckLocalItemByObjectId");
                     checkLocalItem.setProperty("local_itemtype", callContext.getType());
                     checkLocalItem.setProperty("local_item_id", callContext.getID());
@@ -1619,7 +1619,7 @@ namespace Aras.CE
                 {
                     //When CE Object ID is empty, don't do anything.
 
-                    //Make sure there is no other item with same Obejct ID already exist
+                    //Make sure there is no other item with same Object ID already exist
                     Item checkLocalItem = callContext.newItem("ItemType", "CE_CheckLocalItemByObjectId");
                     checkLocalItem.setProperty("local_itemtype", callContext.getType());
                     checkLocalItem.setProperty("local_item_id", callContext.getID());
@@ -1726,7 +1726,7 @@ namespace Aras.CE
 		        string newObjectId = callContext.getProperty(objectIdPropName, "");
 				if (!string.IsNullOrEmpty(newObjectId))
 				{
-					//Make sure there is no other item with same Obejct ID already exist
+					//Make sure there is no other item with same Object ID already exist
 					Item checkLocalItem = callContext.newItem("ItemType", "CE_CheckLocalItemByObjectId");
 					checkLocalItem.setProperty("local_itemtype", callContext.getType());
 					checkLocalItem.setProperty("local_item_id", callContext.getID());
@@ -1740,17 +1740,17 @@ namespace Aras.CE
 					}
 				}
 
-                Item mappedSateItem = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
-                mappedSateItem.setProperty("cloud_itemtype", "Manufacturer");
-                mappedSateItem.setProperty("local_itemtype", callContext.getType());
-                mappedSateItem.setProperty("life_cycle_state", callContext.getProperty("state", ""));
-                mappedSateItem = mappedSateItem.apply();
-                if (mappedSateItem.isError())
+                Item mappedStateItem = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
+                mappedStateItem.setProperty("cloud_itemtype", "Manufacturer");
+                mappedStateItem.setProperty("local_itemtype", callContext.getType());
+                mappedStateItem.setProperty("life_cycle_state", callContext.getProperty("state", ""));
+                mappedStateItem = mappedStateItem.apply();
+                if (mappedStateItem.isError())
                 {
                     return callContext;
                 }
 
-                string state = mappedSateItem.getResult();
+                string state = mappedStateItem.getResult();
 
                 Item onRelinkCloudItem = callContext.newItem("ItemType", "CE_OnRelinkCloudItem");
                 onRelinkCloudItem.setProperty("cloud_itemtype", "Manufacturer");
@@ -1790,7 +1790,7 @@ namespace Aras.CE
                 string newObjectId = callContext.getProperty(objectIdPropName, "");
 				if (!string.IsNullOrEmpty(newObjectId))
 				{
-					//Make sure there is no other item with same Obejct ID already exist
+					//Make sure there is no other item with same Object ID already exist
 					Item checkLocalItem = callContext.newItem("ItemType", "CE_CheckLocalItemByObjectId");
 					checkLocalItem.setProperty("local_itemtype", callContext.getType());
 					checkLocalItem.setProperty("local_item_id", callContext.getID());
@@ -1804,17 +1804,17 @@ namespace Aras.CE
 					}
 				}
 
-                Item mappedSateItem = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
-                mappedSateItem.setProperty("cloud_itemtype", "Manufacturer Part");
-                mappedSateItem.setProperty("local_itemtype", callContext.getType());
-                mappedSateItem.setProperty("life_cycle_state", callContext.getProperty("state", ""));
-                mappedSateItem = mappedSateItem.apply();
-                if (mappedSateItem.isError())
+                Item mappedStateItem = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
+                mappedStateItem.setProperty("cloud_itemtype", "Manufacturer Part");
+                mappedStateItem.setProperty("local_itemtype", callContext.getType());
+                mappedStateItem.setProperty("life_cycle_state", callContext.getProperty("state", ""));
+                mappedStateItem = mappedStateItem.apply();
+                if (mappedStateItem.isError())
                 {
                     return callContext;
                 }
 
-                string state = mappedSateItem.getResult();
+                string state = mappedStateItem.getResult();
 
                 Item onRelinkCloudItem = callContext.newItem("ItemType", "CE_OnRelinkCloudItem");
                 onRelinkCloudItem.setProperty("cloud_itemtype", "Manufacturer Part");
@@ -1945,40 +1945,40 @@ namespace Aras.CE
         {
             Innovator inn = callContext.getInnovator();
             string cloudItemType = callContext.getProperty("cloud_itemtype", "");
-            string objectId = callContext.getProperty("old_object_id", "");
+            string oldObjectId = callContext.getProperty("old_object_id", "");
             string newObjectId = callContext.getProperty("new_object_id", "");
             string state = callContext.getProperty("status", "");
 
             string errorMessage = "";
-			if (objectId != newObjectId)
+			if (oldObjectId != newObjectId)
 			{
-				if (!string.IsNullOrEmpty(objectId))
+				if (!string.IsNullOrEmpty(oldObjectId))
 				{
-					Item deleteCloudMfr = callContext.newItem("ItemType", "CE_QueryCloudItem");
-					deleteCloudMfr.setProperty("operation", "delete");
-					deleteCloudMfr.setProperty("cloud_itemtype", cloudItemType);
-					deleteCloudMfr.setProperty("object_id", objectId);
-					deleteCloudMfr = deleteCloudMfr.apply();
-					if (deleteCloudMfr.isError())
+					Item deleteCloudItem = callContext.newItem("ItemType", "CE_QueryCloudItem");
+					deleteCloudItem.setProperty("operation", "delete");
+					deleteCloudItem.setProperty("cloud_itemtype", cloudItemType);
+					deleteCloudItem.setProperty("object_id", oldObjectId);
+					deleteCloudItem = deleteCloudItem.apply();
+					if (deleteCloudItem.isError())
 					{
-						errorMessage = "Unable to delete cloud item: " + deleteCloudMfr.getErrorString();
+						errorMessage = "Unable to delete cloud item: " + deleteCloudItem.getErrorString();
 					}
 				}
 				if (!string.IsNullOrEmpty(newObjectId))
 				{
-					Item createCloudMfr = callContext.newItem("ItemType", "CE_QueryCloudItem");
-					createCloudMfr.setProperty("operation", "add");
-					createCloudMfr.setProperty("cloud_itemtype", cloudItemType);
-					createCloudMfr.setProperty("object_id", newObjectId);
-					createCloudMfr.setProperty("status", state);
-					createCloudMfr = createCloudMfr.apply();
-					if (createCloudMfr.isError())
+					Item createCloudItem = callContext.newItem("ItemType", "CE_QueryCloudItem");
+					createCloudItem.setProperty("operation", "add");
+					createCloudItem.setProperty("cloud_itemtype", cloudItemType);
+					createCloudItem.setProperty("object_id", newObjectId);
+					createCloudItem.setProperty("status", state);
+					createCloudItem = createCloudItem.apply();
+					if (createCloudItem.isError())
 					{
 						if (!string.IsNullOrEmpty(errorMessage))
 						{
 							errorMessage += Environment.NewLine;
 						}
-						errorMessage += "Unable to create cloud item: " + createCloudMfr.getErrorString();
+						errorMessage += "Unable to create cloud item: " + createCloudItem.getErrorString();
 					}
 				}
 				if (!string.IsNullOrEmpty(errorMessage))
@@ -2047,7 +2047,7 @@ namespace Aras.CE
 				if ((cloudPrevType == "Manufacturer" && cloudPrevType != cloudType)
 					|| (cloudPrevType == "Manufacturer Part" && cloudPrevType != cloudType))
 				{
-					singular = isCloudItemTypeSingular(callContext, id, cloudPrevType);
+					singular = IsCloudItemTypeSingular(callContext, id, cloudPrevType);
 				}
 				error = string.Format(error, cloudPrevType);
 			}
@@ -2058,7 +2058,7 @@ namespace Aras.CE
 				if (cloudType == "Manufacturer" || cloudType == "Manufacturer Part" || cloudType == "Manufacturer Part Request"
 					|| cloudType == "Internal Part Request" || cloudType == "Part")
 				{
-					singular = isCloudItemTypeSingular(callContext, id, cloudType);
+					singular = IsCloudItemTypeSingular(callContext, id, cloudType);
 				}
 				error = string.Format(error, cloudType);
 			}
@@ -2071,7 +2071,7 @@ namespace Aras.CE
 			return callContext;
 		}
 
-		private static bool isCloudItemTypeSingular(Item callContext, string id, string cloudItemType)
+		private static bool IsCloudItemTypeSingular(Item callContext, string id, string cloudItemType)
 		{
 			string aml = @"
 				<AML>
@@ -2118,12 +2118,12 @@ namespace Aras.CE
                 {
                     //When CE Object ID is empty don't do anything.
 
-                    Item mappedSateItem = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
-                    mappedSateItem.setProperty("cloud_itemtype", "*");
-                    mappedSateItem.setProperty("local_itemtype", callContext.getType());
-                    mappedSateItem.setProperty("life_cycle_state", callContext.getProperty("state"));
-                    mappedSateItem = mappedSateItem.apply();
-                    string cloudState = mappedSateItem.getResult();
+                    Item mappedStateItem = callContext.newItem("ItemType", "CE_GetLifeCycleMappedState");
+                    mappedStateItem.setProperty("cloud_itemtype", "*");
+                    mappedStateItem.setProperty("local_itemtype", callContext.getType());
+                    mappedStateItem.setProperty("life_cycle_state", callContext.getProperty("state"));
+                    mappedStateItem = mappedStateItem.apply();
+                    string cloudState = mappedStateItem.getResult();
 
                     Item callQueryCloudItem = callContext.newItem("ItemType", "CE_QueryCloudItem");
                     callQueryCloudItem.setProperty("operation", "update");
@@ -2177,9 +2177,9 @@ namespace Aras.CE
 			    return inn.newError(getFormattedSettingsIpr.getErrorString());
 			}
 			Item settingsPropMapIpr = getFormattedSettingsIpr.getItemsByXPath("Relationships/Item[@type='Property Mapping']");
-			string prmIPRmExistingPrt = settingsPropMapIpr.getPropertyAttribute("existing_part", "name");
+			string prmIprExistingPart = settingsPropMapIpr.getPropertyAttribute("existing_part", "name");
 			Item settingsRelMapIpr = getFormattedSettingsIpr.getItemsByXPath("Relationships/Item[@type='Relationship Mapping']");
-			string relIPRMRelationship = settingsRelMapIpr.getPropertyAttribute("ipr_relationship", "name");
+			string relIprRelationship = settingsRelMapIpr.getPropertyAttribute("ipr_relationship", "name");
 
 			//Get mapped relationship name for Part
 			Item getFormattedSettingsPart = callContext.newItem("ItemType", "CE_GetFormattedSettings");
@@ -2190,16 +2190,16 @@ namespace Aras.CE
 			    return inn.newError(getFormattedSettingsPart.getErrorString());
 			}
 
-			settingsRelMapIpr = getFormattedSettingsPart.getItemsByXPath("Relationships/Item[@type='Relationship Mapping']");
-			string relPartsRelName = settingsRelMapIpr.getPropertyAttribute("part_aml_relationship", "name");
+			Item settingsRelMapPart = getFormattedSettingsPart.getItemsByXPath("Relationships/Item[@type='Relationship Mapping']");
+			string relPartsRelName = settingsRelMapPart.getPropertyAttribute("part_aml_relationship", "name");
 			
 
 			//Get mapped items
-			Item existingPart = callContext.getPropertyItem(prmIPRmExistingPrt);
+			Item existingPart = callContext.getPropertyItem(prmIprExistingPart);
 			if (existingPart != null)
 			{
 				//Construct query to get all linked mapped items
-				Item getAllLinkedMprs = callContext.newItem(relIPRMRelationship, "get");
+				Item getAllLinkedMprs = callContext.newItem(relIprRelationship, "get");
 				getAllLinkedMprs.setProperty("source_id", callContext.getID());
 				Item relatedMpr = callContext.newItem(localMprTypeName, "get");
 				relatedMpr.setProperty("state", "Approved");
@@ -2292,26 +2292,26 @@ namespace Aras.CE
 			string prmMfrMfrName2 = settingsPropMapMfr.getPropertyAttribute("mfr_name_2", "name");
 
 
-			Item mfr1 = null;
-            string value1 = callContext.getProperty(prmMprManufacturer, "");
-            if (string.IsNullOrEmpty(value1))
+			Item mfr = null;
+            string mprManufacturer = callContext.getProperty(prmMprManufacturer, "");
+            if (string.IsNullOrEmpty(mprManufacturer))
             {
                 //If there is no Manufacturer (i.e. MfrPartRequest does not involve Mfr), link to existing Mfr or create new one
-                string value2 = callContext.getProperty(prmMprMfrObjId, "");
-                if (!string.IsNullOrEmpty(value2))
+                string mprMfrObjectId = callContext.getProperty(prmMprMfrObjId, "");
+                if (!string.IsNullOrEmpty(mprMfrObjectId))
                 {
                     //See if Mfr already exist
-                    mfr1 = callContext.newItem(localMfrTypeName, "get");
-                    mfr1.setProperty(prmMfrObjectId, value2);
-                    mfr1 = mfr1.apply();
-					if (mfr1.isError()) {
+                    mfr = callContext.newItem(localMfrTypeName, "get");
+                    mfr.setProperty(prmMfrObjectId, mprMfrObjectId);
+                    mfr = mfr.apply();
+					if (mfr.isError()) {
                         //Create new Mfr
-                        string value3 = callContext.getProperty(prmMprMfrName, "");
-                        mfr1 = callContext.newItem(localMfrTypeName, "add");
-                        mfr1.setProperty(prmMfrObjectId, value2);
-                        mfr1.setProperty(prmMfrMfrName1, value3);
-                        mfr1.setProperty(prmMfrMfrName2, value3);
-                        mfr1.setProperty(prmMfrCeSource, "1");
+                        string mprMfrName = callContext.getProperty(prmMprMfrName, "");
+                        mfr = callContext.newItem(localMfrTypeName, "add");
+                        mfr.setProperty(prmMfrObjectId, mprMfrObjectId);
+                        mfr.setProperty(prmMfrMfrName1, mprMfrName);
+                        mfr.setProperty(prmMfrMfrName2, mprMfrName);
+                        mfr.setProperty(prmMfrCeSource, "1");
                     }
                 }
             }
@@ -2323,11 +2323,11 @@ namespace Aras.CE
 			newMfrPart.setProperty(prmMpPartName, callContext.getProperty(prmMprPartName, ""));
 			newMfrPart.setProperty(prmMpPartDesc, callContext.getProperty(prmMprPartDesc, ""));
 
-            if (!string.IsNullOrEmpty(value1))
+            if (!string.IsNullOrEmpty(mprManufacturer))
             {
-				newMfrPart.setProperty(prmMpMfrItem, value1);
-            } else if (mfr1 != null) {
-				newMfrPart.setPropertyItem(prmMpMfrItem, mfr1);
+				newMfrPart.setProperty(prmMpMfrItem, mprManufacturer);
+            } else if (mfr != null) {
+				newMfrPart.setPropertyItem(prmMpMfrItem, mfr);
             }
 
             newMfrPart = newMfrPart.apply();
@@ -2433,8 +2433,8 @@ namespace Aras.CE
 
 		private static String GetResource(string resourceName) {
 			string output = "";
-			Assembly _assembly = Assembly.GetExecutingAssembly();
-			using (Stream stream = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".Resources." + resourceName))
+			Assembly assembly = Assembly.GetExecutingAssembly();
+			using (Stream stream = assembly.GetManifestResourceStream(assembly.GetName().Name + ".Resources." + resourceName))
 			{
 				using (StreamReader srReader = new System.IO.StreamReader(stream))
 				{
@@ -2555,49 +2555,49 @@ namespace Aras.CE
                 if (cloudItemType == "Manufacturer Part")
                 {
                     Item settingsPropMap = getFormattedSettingsMap.getItemsByXPath("Relationships/Item[@type='Property Mapping']");
-                    string localFieldMfrName = settingsPropMap.getPropertyAttribute("mfr_item", "name");
+                    string localFieldMfrItem = settingsPropMap.getPropertyAttribute("mfr_item", "name");
                     string localFieldMfrPartNum = settingsPropMap.getPropertyAttribute("mfr_part_number", "name");
 
-                    var mfr = localItem.getProperty(localFieldMfrName, "");
+                    var mfr = localItem.getProperty(localFieldMfrItem, "");
                     var mfrPart = localItem.getProperty(localFieldMfrPartNum, "");
                     
-                    Item getFormattedSettingsMap2 = callContext.newItem("ItemType", "CE_GetFormattedSettings");
-                    getFormattedSettingsMap2.setProperty("cloud_itemtype", "Manufacturer");
-                    getFormattedSettingsMap2 = getFormattedSettingsMap2.apply();
-                    if (getFormattedSettingsMap2.isError())
+                    Item getFormattedSettingsMfr = callContext.newItem("ItemType", "CE_GetFormattedSettings");
+                    getFormattedSettingsMfr.setProperty("cloud_itemtype", "Manufacturer");
+                    getFormattedSettingsMfr = getFormattedSettingsMfr.apply();
+                    if (getFormattedSettingsMfr.isError())
                     {
-                        return inn.newError(getFormattedSettingsMap2.getErrorString());
+                        return inn.newError(getFormattedSettingsMfr.getErrorString());
                     }
                     //Name of local item type in Settings (i.e. 'Manufacturer' or 'ACME Mfr')
-                    string localItemTypeName2 = getFormattedSettingsMap2.getPropertyAttribute("local_itemtype", "name");
+                    string localMfrTypeName = getFormattedSettingsMfr.getPropertyAttribute("local_itemtype", "name");
 
-                    Item propMaps2 = getFormattedSettingsMap2.getItemsByXPath("Relationships/Item[@type='Property Mapping']");
-                    string objectIdPropName2 = propMaps2.getPropertyAttribute("ce_object_id", "name");
+                    Item mfrPropMaps = getFormattedSettingsMfr.getItemsByXPath("Relationships/Item[@type='Property Mapping']");
+                    string mfrObjectIdPropName = mfrPropMaps.getPropertyAttribute("ce_object_id", "name");
 
-                    string mfrNameValue = "";
+                    string mfrObjectId = "";
                     if (!string.IsNullOrEmpty(mfr))
                     {
-						var getLocalMfr = callContext.newItem(localItemTypeName2, "get");
+						var getLocalMfr = callContext.newItem(localMfrTypeName, "get");
 						getLocalMfr.setID(mfr);
 						getLocalMfr = getLocalMfr.apply();
 						if (getLocalMfr.isError()) {
 							return inn.newError(getLocalMfr.getErrorString());
 						}
 
-						mfrNameValue = getLocalMfr.getProperty(objectIdPropName2, "");
+						mfrObjectId = getLocalMfr.getProperty(mfrObjectIdPropName, "");
                     }
 
-                    var emptyMfrName = string.IsNullOrEmpty(mfrNameValue);
+                    var emptyMfrObjectId = string.IsNullOrEmpty(mfrObjectId);
                     var emptyMfrPart = string.IsNullOrEmpty(mfrPart);
 
-                    if (opType == "Match" && (emptyMfrPart || emptyMfrName))
+                    if (opType == "Match" && (emptyMfrPart || emptyMfrObjectId))
                     {    
                         continue;
                     }
 
                     cloudSyncOp.setProperty("ce_mfr_part_id",  objectId.Trim());
                     cloudSyncOp.setProperty("ce_mfr_part_number", mfrPart);
-                    cloudSyncOp.setProperty("ce_mfr_id", mfrNameValue.Trim());
+                    cloudSyncOp.setProperty("ce_mfr_id", mfrObjectId.Trim());
                 }
                 item.addRelationship(cloudSyncOp);
                 
@@ -2861,17 +2861,17 @@ namespace Aras.CE
                 Item mfrPartList = getLastSync.getItemsByXPath("Relationships/Item[@type='CE_Sync_Operation']");
                 for (int i = (curBatch-1)*batchItemSize; i < mfrPartList.getItemCount() && i < (curBatch)*batchItemSize; i++)
                 {
-                    Item mfrPartItemItem = mfrPartList.getItemByIndex(i);
-                    string mfrObjId = mfrPartItemItem.getProperty("ce_mfr_id", "");
+                    Item mfrPartOp = mfrPartList.getItemByIndex(i);
+                    string mfrObjId = mfrPartOp.getProperty("ce_mfr_id", "");
                     if (operation == "Push")
                     {
-                        string mfrPartObjId = mfrPartItemItem.getProperty("ce_mfr_part_id", "");
-                        string state = mfrPartItemItem.getProperty("ce_status", "");
+                        string mfrPartObjId = mfrPartOp.getProperty("ce_mfr_part_id", "");
+                        string state = mfrPartOp.getProperty("ce_status", "");
                         mfrPart += string.Format(mfrPartItem, mfrPartObjId, mfrObjId, state);
                     }
                     if (operation == "Match")
                     {
-                        string mfrPartNumber = System.Security.SecurityElement.Escape(mfrPartItemItem.getProperty("ce_mfr_part_number", ""));
+                        string mfrPartNumber = System.Security.SecurityElement.Escape(mfrPartOp.getProperty("ce_mfr_part_number", ""));
                         mfrPart += string.Format(mfrPartItem, mfrObjId, mfrPartNumber);
                     }
                 }
@@ -3179,10 +3179,10 @@ namespace Aras.CE
 					string mfrName2 = propMaps.getPropertyAttribute("mfr_name_2", "name");
                     
                     string mfrId = summaryItem.getProperty("mfr_object_id", "");
-                    string value1 = summaryItem.getProperty("mfr_name", "");
+                    string cloudMfrName = summaryItem.getProperty("mfr_name", "");
 
                     Item getLocalMfr = callContext.newItem(localItemTypeName, "get");
-                    getLocalMfr.setProperty(mfrName1, value1);
+                    getLocalMfr.setProperty(mfrName1, cloudMfrName);
                     getLocalMfr = getLocalMfr.apply();
                     if (!getLocalMfr.isError())
                     {
@@ -3195,7 +3195,7 @@ namespace Aras.CE
                             if (localMfr.getLockStatus() == 1) updateLocalMfr.setAction("update"); //Locked by me.
                             updateLocalMfr.setProperty(objectIdPropName, mfrId);
                             updateLocalMfr.setProperty(ceSourcePropName, "1");
-                            updateLocalMfr.setProperty(mfrName2, value1);
+                            updateLocalMfr.setProperty(mfrName2, cloudMfrName);
                             updateLocalMfr = updateLocalMfr.apply();
                         }
                     }
@@ -3206,24 +3206,24 @@ namespace Aras.CE
 					string ceMfrPartNum = propMaps.getPropertyAttribute("ce_mfr_part_number", "name");
 					
                     string mfrPartId = summaryItem.getProperty("mfr_part_object_id", "");
-                    string value1 = summaryItem.getProperty("mfr_part_number", "");
+                    string cloudMfrPartNumber = summaryItem.getProperty("mfr_part_number", "");
 
-                    Item getLocalMfr = callContext.newItem(localItemTypeName, "get");
-                    getLocalMfr.setProperty(mfrPartNum, value1);
-                    getLocalMfr = getLocalMfr.apply();
-                    if (!getLocalMfr.isError())
+                    Item getLocalMfrPart = callContext.newItem(localItemTypeName, "get");
+                    getLocalMfrPart.setProperty(mfrPartNum, cloudMfrPartNumber);
+                    getLocalMfrPart = getLocalMfrPart.apply();
+                    if (!getLocalMfrPart.isError())
                     {
-                        for (int j = 0; j < getLocalMfr.getItemCount(); j++)
+                        for (int j = 0; j < getLocalMfrPart.getItemCount(); j++)
                         {
-                            Item localMfr = getLocalMfr.getItemByIndex(j);
-                            Item updateLocalMfr = callContext.newItem(localItemTypeName, "get");
-                            updateLocalMfr.setID(localMfr.getID());
-                            if (localMfr.getLockStatus() == 0) updateLocalMfr.setAction("edit"); //Not locked.
-                            if (localMfr.getLockStatus() == 1) updateLocalMfr.setAction("update"); //Locked by me.
-                            updateLocalMfr.setProperty(objectIdPropName, mfrPartId);
-                            updateLocalMfr.setProperty(ceSourcePropName, "1");
-                            updateLocalMfr.setProperty(ceMfrPartNum, value1);
-                            updateLocalMfr = updateLocalMfr.apply();
+                            Item localMfrPart = getLocalMfrPart.getItemByIndex(j);
+                            Item updateLocalMfrPart = callContext.newItem(localItemTypeName, "get");
+                            updateLocalMfrPart.setID(localMfrPart.getID());
+                            if (localMfrPart.getLockStatus() == 0) updateLocalMfrPart.setAction("edit"); //Not locked.
+                            if (localMfrPart.getLockStatus() == 1) updateLocalMfrPart.setAction("update"); //Locked by me.
+                            updateLocalMfrPart.setProperty(objectIdPropName, mfrPartId);
+                            updateLocalMfrPart.setProperty(ceSourcePropName, "1");
+                            updateLocalMfrPart.setProperty(ceMfrPartNum, cloudMfrPartNumber);
+                            updateLocalMfrPart = updateLocalMfrPart.apply();
                         }
                     }
                 }
