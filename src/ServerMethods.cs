@@ -771,7 +771,6 @@ namespace Aras.CE
 			string leadFree = callContext.getProperty("leadFree", "0");
 			string euRohsCompliant = callContext.getProperty("euRohsCompliant", "0");
 			string chinaRohsCompliant = callContext.getProperty("chinaRohsCompliant", "0");
-			string localPartsOnly = callContext.getProperty("localPartsOnly", "0");
 
 			searchParameters += searchText;
 			if (leadFree == "1")
